@@ -1,0 +1,11 @@
+namespace Core
+{
+    /// <summary>
+    /// Address part shared by configured and discovered servers.
+    /// </summary>
+    public interface IServerInfo
+    {
+        string ServerHost { get; set; }
+        uint? ServerPort { get; set; }
+    }
+}
