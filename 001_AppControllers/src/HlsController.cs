@@ -38,8 +38,8 @@ namespace App.Controllers {
             // otherwise iPhone and iPad get the Miscellaneous format and everything else gets
             // MPEG-TS.
             var playlistTypeNeeded = onlyKeyframes
-                ? PlaylistType.Screenshot
-                : isIOS() ? PlaylistType.Miscellaneous : PlaylistType.MpegTs;
+                ? PlaylistType.KeyFrameOnly
+                : isIOS() ? PlaylistType.Long : PlaylistType.Short;
 
             // Stream 0 is the video stream; any other value, including negatives, is treated as
             // the audio stream.
@@ -67,8 +67,8 @@ namespace App.Controllers {
             // Must choose the type exactly as Playlist does, or the chunk lookup searches a
             // different format than the one the playlist listed.
             var mediaType = onlyKeyframes
-                ? PlaylistType.Screenshot
-                : isIOS() ? PlaylistType.Miscellaneous : PlaylistType.MpegTs;
+                ? PlaylistType.KeyFrameOnly
+                : isIOS() ? PlaylistType.Long : PlaylistType.Short;
 
             // A null chunk, for example an unknown muxer or an id outside its range, gives 404.
             var chunk = MuxersCollection.GetChunk(muxer, id, mediaType);
@@ -85,7 +85,7 @@ namespace App.Controllers {
                 return BadRequest("Invalid client request");
 
             // Subtitles ignore the keyframes flag and only pick between the two device formats.
-            var playlistType = isIOS() ? PlaylistType.Miscellaneous : PlaylistType.MpegTs;
+            var playlistType = isIOS() ? PlaylistType.Long : PlaylistType.Short;
 
             var isAudio = stream != 0;
             // Only looks up an existing player and never creates one, so subtitles are found only

@@ -64,7 +64,7 @@ namespace App.Controllers {
                 return false;
             }
 
-            if (user.Role != UserRole.Admin) {
+            if (user.Role != UserRole.Administrator) {
                 failResult = Forbid();
                 return false;
             }

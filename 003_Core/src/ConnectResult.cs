@@ -12,10 +12,10 @@ namespace Core
         // For instance, in case of connection lost
         public bool IsErrorPermanent { get; }
 
-        public ConnectResult(bool isSuccess, bool isErrorPermanent)
+        public ConnectResult(bool isConnected, bool hasOtherProblem)
         {
-            IsSuccess = isSuccess;
-            IsErrorPermanent = isErrorPermanent;
+            IsSuccess = isConnected;
+            IsErrorPermanent = hasOtherProblem;
         }
     }
 }

@@ -60,6 +60,12 @@ namespace NetVideoServer
             _messageReceiver.NeedContinue += OnNeedContinue;
             Subscription.NewMedia += OnSubscriptionNewMedia;
             Subscription.EndOfRecording += OnSubscriptionEndOfRecording;
+            Channel.ChannelDisconnected += OnChannelDisconnected;
+        }
+
+        private void OnChannelDisconnected(object sender, EventArgs e)
+        {
+            Disconnected?.Invoke(this, EventArgs.Empty);
         }
 
         private void OnSubscriptionEndOfRecording(object sender, EventArgs e)
@@ -256,6 +262,7 @@ namespace NetVideoServer
 
             Subscription.NewMedia -= OnSubscriptionNewMedia;
             Subscription.EndOfRecording -= OnSubscriptionEndOfRecording;
+            Channel.ChannelDisconnected -= OnChannelDisconnected;
             Subscription.Close();
         }
     }

@@ -94,7 +94,7 @@ namespace NetVideoServer
                 if (NetVideoServer.DisplayVersion < new Version(1, 9, 0, 0))
                 {
                     Close();
-                    State |= ServerState.InvalidVersion;
+                    State |= ServerState.ErrorInvalidVersion;
                     return reportFactory.CreateInvalidVersion();
                 }
             }
@@ -106,7 +106,7 @@ namespace NetVideoServer
             catch (UnauthorizedAccessException)
             {
                 Close();
-                State |= ServerState.InvalidCredential;
+                State |= ServerState.ErrorInvalidCredentials;
                 return reportFactory.CreateInvalidCredential();
             }
             catch (ConnectedToSecondaryNetworkAdapterException)
@@ -117,14 +117,14 @@ namespace NetVideoServer
             catch (SocketException)
             {
                 Close();
-                State |= ServerState.Unavailable;
+                State |= ServerState.ErrorUnavailable;
                 return reportFactory.CreateUnavailable();
             }
             catch (Exception e)
             {
                 Close();
 
-                State |= ServerState.UnknownErrorOccurred;
+                State |= ServerState.ErrorUnknown;
                 return reportFactory.CreateUnknownError(e);
             }
 

@@ -1,7 +1,6 @@
 using System;
 using Core;
 using Core.Config;
-using NetVideo.TypeConverters;
 
 namespace NetVideoServer
 {

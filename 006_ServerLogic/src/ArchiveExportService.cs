@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Core;
-using Core.ArchiveFileLogic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -125,19 +124,19 @@ namespace ServerLogic
                             break;
 
                         case CanceledExportTaskResult _:
-                            progress.Status = ExportProgressStatus.Canceled;
+                            progress.Status = ExportProgressStatus.Cancelled;
                             break;
 
                         case FailedExportTaskResult failedExportTaskResult:
-                            progress.Status = ExportProgressStatus.Failed;
+                            progress.Status = ExportProgressStatus.UnknownError;
                             break;
 
                         case NoDataExportTaskResult _:
-                            progress.Status = ExportProgressStatus.NoData;
+                            progress.Status = ExportProgressStatus.NoRecordsError;
                             break;
 
                         default:
-                            progress.Status = ExportProgressStatus.Failed;
+                            progress.Status = ExportProgressStatus.UnknownError;
                             break;
                     }
                 }

@@ -6,7 +6,6 @@ using Export;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Threading;
-using Core.ArchiveFileLogic;
 
 namespace ServerLogic
 {

@@ -1,6 +1,5 @@
 using Common;
 using Common.Annotations;
-using Common.Logging;
 using Core;
 using Core.Logging;
 using Core.Services;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using Common;
 using Common.Annotations;
-using Common.Logging;
 using Core.Logging;
 using Microsoft.Extensions.Logging;
 
@@ -47,7 +46,7 @@ namespace ServerLogic
             ID = id;
             TokenSource = new CancellationTokenSource();
             LastTimeRequested = DateTime.Now;
-            Status = ExportProgressStatus.Running;
+            Status = ExportProgressStatus.Awaiting;
         }
 
         bool _isDisposed = false;

@@ -35,6 +35,8 @@ namespace ServerLogic
 			serviceCollection.AddSingleton<IVideoPlayersService, VideoPlayerService>();
 			serviceCollection.AddSingleton<IVideoPlayersLifeTimesService, VideoPlayersLifeTimesService>();
 			serviceCollection.AddSingleton<AllServersConnector>();
+			serviceCollection.AddSingleton<ServerCore>();
+			serviceCollection.AddSingleton<IHasher, Pbkdf2Hasher>();
 		}
 	}
 

@@ -102,12 +102,12 @@ namespace ServerLogic
 
 			// Only an unavailable server is checked; credential and version states raise typed
 			// exceptions. Any other unavailable state returns the server as is.
-			if (server.State.HasFlag(ServerState.Unavailable))
+			if (server.State.HasFlag(ServerState.ErrorUnavailable))
 			{
-				if (server.State.HasFlag(ServerState.InvalidCredentials))
+				if (server.State.HasFlag(ServerState.ErrorInvalidCredentials))
 					throw new UnauthorizedAccessException("Server was provided invalid credentials");
 
-				if (server.State.HasFlag(ServerState.VersionForbidden))
+				if (server.State.HasFlag(ServerState.ErrorInvalidVersion))
 					throw new VersionNotFoundException("Server version is forbidden");
 			}
 

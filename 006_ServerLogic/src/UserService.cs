@@ -69,7 +69,7 @@ namespace ServerLogic
 			}
 		}
 
-		public IReadOnlyList<(int id, string name, UserRole role, bool isBlocked)> GetUsers()
+		public IReadOnlyList<(int ID, string Name, UserRole Role, bool IsBlocked)> GetUsers()
 		{
 			lock (_syncRoot)
 			{

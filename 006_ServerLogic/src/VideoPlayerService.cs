@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Common;
 using Common.Annotations;
 using Core;
-using Core.Channels;
 using Core.Logging;
 using Core.Services;
 using NetVideoServer;

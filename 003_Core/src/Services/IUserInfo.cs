@@ -1,5 +1,4 @@
 using Core.Config;
-using NetVideo.Utils;
 
 namespace Core.Services
 {

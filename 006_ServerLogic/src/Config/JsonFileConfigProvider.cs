@@ -24,7 +24,7 @@ namespace ServerLogic.Config
             _hasher = hasher;
             
             var programDataFolderPath = Environment.GetEnvironmentVariable(
-                RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ProgramData" : "Home");
+                RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ProgramData" : "HOME");
 
             var vipakstvFolderPath = Path.Combine(programDataFolderPath, "Torlarex", "WebServer");
                 

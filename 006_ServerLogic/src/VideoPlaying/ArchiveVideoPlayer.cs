@@ -78,7 +78,7 @@ namespace ServerLogic.VideoPlaying
                         Muxer.Speed = (float) parameters.Speed.Value;
 
                     Muxer.StartMuxing(VideoSource.VideoStream);
-                    await Muxer.WaitFirstChunkAsync(PlaylistType.Dash, cancellationToken).ConfigureAwait(false);
+                    await Muxer.WaitFirstChunkAsync(PlaylistType.Archive, cancellationToken).ConfigureAwait(false);
 
                     PlayerId = Guid.NewGuid().ToString("N");
                 }
@@ -100,7 +100,7 @@ namespace ServerLogic.VideoPlaying
         public async Task InitializeAsync(CancellationToken cancellationToken)
         {
             Muxer.StartMuxing(VideoSource.VideoStream);
-            await Muxer.WaitFirstChunkAsync(PlaylistType.Dash, cancellationToken).ConfigureAwait(false);
+            await Muxer.WaitFirstChunkAsync(PlaylistType.Archive, cancellationToken).ConfigureAwait(false);
         }
 
         public void Dispose()
@@ -123,7 +123,7 @@ namespace ServerLogic.VideoPlaying
 
         public IMediaChunk GetChunk(int index)
         {
-            return Muxer.GetChunk(index, PlaylistType.Dash);
+            return Muxer.GetChunk(index, PlaylistType.Archive);
         }
     }
 }
