@@ -30,6 +30,7 @@ namespace NetVideoStandIn
         private readonly ConcurrentDictionary<WireConnection, bool> _connections = new ConcurrentDictionary<WireConnection, bool>();
         private TcpListener _listener;
         private UdpClient _discovery;
+        private int _signIns;
 
         public StandInServer(StandInSettings settings, string folder)
         {
@@ -42,6 +43,11 @@ namespace NetVideoStandIn
 
         public int Port { get; private set; }
         public int DiscoveryPort { get; private set; }
+
+        /// <summary>
+        /// How many sign-ins were tried, accepted or not.
+        /// </summary>
+        public int SignIns => Volatile.Read(ref _signIns);
 
         public void Start()
         {
@@ -123,6 +129,7 @@ namespace NetVideoStandIn
                 if (login == null || login.Type != "login")
                     return;
 
+                Interlocked.Increment(ref _signIns);
                 var accepted = login.Login == _settings.Login && login.Password == _settings.Password;
                 await connection.SendAsync(new WireMessage
                 {
