@@ -170,6 +170,8 @@ namespace Export
                             }
                         }
                     }
+
+                    cancellationToken.ThrowIfCancellationRequested();
                 }
                 finally
                 {

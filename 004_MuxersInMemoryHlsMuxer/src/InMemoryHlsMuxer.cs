@@ -47,7 +47,20 @@ namespace Muxers.InMemoryHlsMuxer
             _providers = _createProviders();
         }
 
-        public float Speed { get; set; }
+        private float _speed;
+
+        /// <summary>
+        /// A new speed takes effect from the next frame, without catching up.
+        /// </summary>
+        public float Speed
+        {
+            get => _speed;
+            set
+            {
+                _speed = value;
+                _resetPacing = true;
+            }
+        }
 
         public Task Completed => _completed;
 
@@ -192,7 +205,7 @@ namespace Muxers.InMemoryHlsMuxer
         /// </summary>
         private async Task PaceAsync(DateTime frameTime, CancellationToken token)
         {
-            var speed = Speed > 0 ? Speed : 1f;
+            var speed = _speed > 0 ? _speed : 1f;
             if (_resetPacing || (frameTime - _lastFrameTime).Duration() > MaxPacedGap)
             {
                 _resetPacing = false;

@@ -67,11 +67,10 @@ namespace ServerLogic
             // info is swallowed and reported as a null id.
             try
             {
-                subscription.StartSource(start);
-
                 var exportFolderPath = GetExportFolderPath();
 
                 var subscriptionAdapter = new ArchiveSourceExportAdapter(subscription);
+                subscription.StartSource(start);
                 subscriptionAdapter.Start(cancellationToken);
 
                 var exportTaskInfo = new ExportTaskInfo

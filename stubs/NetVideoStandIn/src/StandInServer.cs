@@ -154,7 +154,8 @@ namespace NetVideoStandIn
                             _ = SendLiveAsync(session, request.ChannelId, request.Substream);
                             break;
                         case "play":
-                            session.StartPlayback(token => PlayAsync(session, request, token));
+                            var play = request;
+                            session.StartPlayback(token => PlayAsync(session, play, token));
                             break;
                         case "pause":
                             session.SetPaused(true);

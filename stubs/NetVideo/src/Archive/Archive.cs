@@ -140,6 +140,7 @@ namespace NetVideo.Archive
         private int _requestId;
         private int _dispatching;
         private bool _paused;
+        private Task _controlSends = Task.CompletedTask;
 
         internal NetVideoArchiveSubscription(NetVideoServer server)
         {
@@ -203,22 +204,19 @@ namespace NetVideo.Archive
                 if (_paused)
                     return;
                 _paused = true;
+                SendControl("pause");
             }
-
-            Send("pause");
         }
 
         public void Continue()
         {
-            bool wasPaused;
             lock (_sync)
             {
-                wasPaused = _paused;
+                if (_paused)
+                    SendControl("continue");
                 _paused = false;
             }
 
-            if (wasPaused)
-                Send("continue");
             Dispatch();
         }
 
@@ -250,12 +248,19 @@ namespace NetVideo.Archive
             }
         }
 
-        private void Send(string type)
+        /// <summary>
+        /// Called under the lock and chained, so the server gets pause and continue in the order
+        /// they were decided.
+        /// </summary>
+        private void SendControl(string type)
         {
             var connection = _connection;
             if (connection == null)
                 return;
-            connection.SendAsync(new WireMessage { Type = type }, _lifetime.Token).ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+            var token = _lifetime.Token;
+            _controlSends = _controlSends
+                .ContinueWith(_ => connection.SendAsync(new WireMessage { Type = type }, token), TaskScheduler.Default)
+                .Unwrap();
         }
 
         private async Task ReadAsync(WireConnection connection, CancellationToken token)
