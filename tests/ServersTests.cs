@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Claims;
+using System.Threading;
 using System.Threading.Tasks;
+using App.Controllers;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using ServerLogic;
 using Core;
 using Core.Config;
 using Core.Services;
@@ -126,6 +133,37 @@ namespace Tests
             Assert.Equal(new[] { yard }, perUser.GetVisibleChannelsForUser(ann));
             Assert.True(perUser.HasAccess(ann, yard.MarkerHash));
             Assert.False(perUser.HasAccess(ann, entrance.MarkerHash));
+        }
+    
+        private class TwiceReportingDiscovery : IServerDiscoveryProvider
+        {
+            public IReadOnlyList<IServerDiscovery> Discoveries { get; } = Array.Empty<IServerDiscovery>();
+            public TimeSpan DiscoveryTimeout { get; set; }
+
+            public Task FindServersAsync(EventHandler<DiscoveredServerInfo> onServerDiscovered, CancellationToken cancellationToken)
+            {
+                foreach (var port in new uint[] { 7010, 7010, 7020 })
+                    onServerDiscovered(this, new DiscoveredServerInfo { TargetServerType = "netvideo", ServerHost = "127.0.0.1", ServerPort = port, Id = "1" });
+                onServerDiscovered(this, new DiscoveredServerInfo { TargetServerType = "netvideo", ServerHost = "127.0.0.2", ServerPort = 7010, Id = "2" });
+                return Task.CompletedTask;
+            }
+        }
+
+        [Fact]
+        public async Task Search_ReportsEachHostOnce()
+        {
+            using var app = new AppHost();
+            var controller = new SettingsServerController(app.Get<IConfigProvider>(), app.Get<AllServersConnector>(), new TwiceReportingDiscovery(), app.Get<IServersProvider>())
+            {
+                ControllerContext = new ControllerContext
+                {
+                    HttpContext = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Role, "Administrator") }, "test")) }
+                }
+            };
+
+            var found = Assert.IsType<OkObjectResult>(await controller.ServersAutoSearch()).Value as IEnumerable<Core.IServerInfo>;
+
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, found.Select(s => s.ServerHost));
         }
     }
 }
