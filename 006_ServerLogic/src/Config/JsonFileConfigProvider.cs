@@ -54,6 +54,7 @@ namespace ServerLogic.Config
                         var users = config.Users.ToList();
                         ConstantConfigProvider.ConstantWebConfig.AddUser(users, "admin", "admin", Core.Services.UserRole.Administrator, _hasher);
                         config.Users = users;
+                        SaveConfig(config);
                     }
 
                     _bufferedConfig = config;
