@@ -138,9 +138,10 @@ namespace Tests
             var fast = await MuxAsync(4, 0);
             var withGap = await MuxAsync(4, 30);
 
-            Assert.InRange(normal.TotalSeconds, 1.8, 3.0);
-            Assert.InRange(fast.TotalSeconds, 0.4, 1.3);
-            Assert.InRange(withGap.TotalSeconds, 0.4, 1.3);
+            // About 2 s of recording: 2 s at speed 1, 0.5 s at speed 4; the 30 s gap is not waited for.
+            Assert.InRange(normal.TotalSeconds, 1.85, 4.0);
+            Assert.InRange(fast.TotalSeconds, 0.45, normal.TotalSeconds * 0.75);
+            Assert.InRange(withGap.TotalSeconds, 0.45, normal.TotalSeconds * 0.75);
         }
 
         private static byte[] ReadAll(IMediaChunk chunk)

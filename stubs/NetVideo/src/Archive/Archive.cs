@@ -77,8 +77,7 @@ namespace NetVideo.Archive
     {
         public enum StreamSpeed
         {
-            AllChannelsAllFrames,
-            KeyFramesOnly
+            AllChannelsAllFrames
         }
 
         private int _sequenceId;
