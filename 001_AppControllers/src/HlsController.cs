@@ -34,9 +34,9 @@ namespace App.Controllers {
             if (channel == null)
                 return BadRequest("Invalid client request");
 
-            // Keyframe-only requests always get the screenshot playlist, whatever the device;
-            // otherwise iPhone and iPad get the Miscellaneous format and everything else gets
-            // MPEG-TS.
+            // Keyframe-only requests always get the KeyFrameOnly playlist, whatever the device;
+            // otherwise iPhone and iPad get the Long playlist and everything else gets the Short
+            // one.
             var playlistTypeNeeded = onlyKeyframes
                 ? PlaylistType.KeyFrameOnly
                 : isIOS() ? PlaylistType.Long : PlaylistType.Short;
