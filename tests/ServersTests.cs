@@ -66,11 +66,16 @@ namespace Tests
             using var oldServer = new StandIn(StandIn.CreateSettings(version: "1.8"));
             using var app = new AppHost();
 
-            await app.AddServerAsync(standIn.Port, "wrong");
-            await app.AddServerAsync(oldServer.Port);
+            var wrongPassword = await app.AddServerAsync(standIn.Port, "wrong");
+            var oldVersion = await app.AddServerAsync(oldServer.Port);
+            Assert.Equal(HttpStatusCode.BadRequest, wrongPassword.StatusCode);
+            Assert.Contains("InvalidCredentials", await wrongPassword.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.BadRequest, oldVersion.StatusCode);
+            Assert.Contains("InvalidVersion", await oldVersion.Content.ReadAsStringAsync());
             var servers = app.Get<IServersProvider>().GetAllServers();
             Assert.True(servers.Single(s => s.Port == standIn.Port).State.HasFlag(ServerState.ErrorInvalidCredentials));
             Assert.True(servers.Single(s => s.Port == oldServer.Port).State.HasFlag(ServerState.ErrorInvalidVersion));
+            Assert.Equal(2, app.Get<IConfigProvider>().GetConfig().Servers.Count);
 
             await Task.Delay(TimeSpan.FromSeconds(2.5));
             Assert.Equal(1, standIn.Server.SignIns);

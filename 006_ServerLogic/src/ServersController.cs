@@ -100,9 +100,9 @@ namespace ServerLogic
 
 			await connectionKeeper.StartAndKeep().ConfigureAwait(false);
 
-			// Only an unavailable server is checked; credential and version states raise typed
-			// exceptions. Any other unavailable state returns the server as is.
-			if (server.State.HasFlag(ServerState.ErrorUnavailable))
+			// Only a disconnected server is checked; credential and version states raise typed
+			// exceptions. Any other disconnected state returns the server as is.
+			if (server.State.HasFlag(ServerState.Disconnected))
 			{
 				if (server.State.HasFlag(ServerState.ErrorInvalidCredentials))
 					throw new UnauthorizedAccessException("Server was provided invalid credentials");
