@@ -41,6 +41,20 @@ namespace Tests
         }
 
         [Fact]
+        public async Task LongProvider_CutsChunksOfWholeKeyframeBlocksUpToTheMaximum()
+        {
+            using var provider = new LongPlaylistProvider(5, TimeSpan.FromSeconds(3));
+            provider.Initialize("m");
+            foreach (var frame in Media.Video(Start, 25 * 6 + 1))
+                await provider.AddFrameAsync(frame, CancellationToken.None);
+
+            // Three one-second blocks a chunk, from the first chunk on.
+            Assert.Equal(2, provider.CurrentChunksCount);
+            var frames = Media.ReadTs(ReadAll(provider.GetChunk(0))).Count(p => p.Pid == MuxerChunk.VideoPid && p.UnitStart);
+            Assert.Equal(75, frames);
+        }
+
+        [Fact]
         public void Playlist_KeepsTheLatestChunksAndCountsTheMediaSequence()
         {
             var file = new M3U8File(3);
@@ -111,6 +125,8 @@ namespace Tests
             subtitles.PushBlock(0, block, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(2));
 
             var captions = subtitles.GetSubtitles();
+            // What was handed out stays as it was while new captions come in.
+            subtitles.PushBlock(1, block, TimeSpan.FromSeconds(6), TimeSpan.FromSeconds(2));
             Assert.Equal(new[] { "04.05.2026 10:00:00", "04.05.2026 10:00:01", "04.05.2026 10:00:02" }, captions.Select(c => c.Subtitle));
             Assert.Equal(new[] { 4.0, 4.56, 5.56 }, captions.Select(c => Math.Round(c.Start, 2)));
             Assert.Equal(2.0, Math.Round(captions.Sum(c => c.Duration), 2));

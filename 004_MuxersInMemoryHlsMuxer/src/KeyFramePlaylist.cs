@@ -34,7 +34,8 @@ namespace Muxers.InMemoryHlsMuxer
                 // The keyframe is added before the flush check, so it becomes the last frame of
                 // the chunk being closed. The next buffer then starts empty.
                 _messageBuffer.AddFrame(frame);
-                _singleBlockDuration = _messageBuffer.Duration - _singleBlockDuration;
+                _singleBlockDuration = _messageBuffer.Duration - _previousBufferDuration;
+                _previousBufferDuration = _messageBuffer.Duration;
                 if (HasEnoughBlocks)
                 {
                     await WaitToWriteAsync(frame, cancellationToken);

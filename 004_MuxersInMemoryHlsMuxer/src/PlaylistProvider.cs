@@ -51,6 +51,7 @@ namespace Muxers.InMemoryHlsMuxer
         protected int _blockCounter = 0;
         protected VideoBlock _messageBuffer = new VideoBlock();
         protected TimeSpan _singleBlockDuration = TimeSpan.Zero;
+        protected TimeSpan _previousBufferDuration = TimeSpan.Zero;
         #endregion
 
         #endregion
@@ -80,9 +81,10 @@ namespace Muxers.InMemoryHlsMuxer
             if (frame.IsKeyFrame)
             {
                 // Holds the duration added by the block that just ended. Example: a buffer of 2.0
-                // s over a previous 1.2 s gives 0.8 s. ResetBuffer sets it back to zero, so after
-                // a flush it measures from an empty buffer.
-                _singleBlockDuration = _messageBuffer.Duration - _singleBlockDuration;
+                // s over a previous 1.2 s gives 0.8 s. ResetBuffer sets both back to zero, so
+                // after a flush it measures from an empty buffer.
+                _singleBlockDuration = _messageBuffer.Duration - _previousBufferDuration;
+                _previousBufferDuration = _messageBuffer.Duration;
                 if (HasEnoughBlocks)
                 {
                     ///Waiting for clients to read data
@@ -114,6 +116,7 @@ namespace Muxers.InMemoryHlsMuxer
         protected void ResetBuffer()
         {
             _singleBlockDuration = TimeSpan.Zero;
+            _previousBufferDuration = TimeSpan.Zero;
             _messageBuffer = new VideoBlock();
             _blockCounter = 0;
         }

@@ -113,9 +113,8 @@ namespace Muxers.InMemoryHlsMuxer
         {
             lock (_bufferLock)
             {
-                // Returns the live list itself. Once the lock is released, callers share it with
-                // writers.
-                return _buffer;
+                // A copy, so callers can enumerate it while writers push new captions.
+                return _buffer.ToList();
             }
         }
 
