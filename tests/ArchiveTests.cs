@@ -65,6 +65,11 @@ namespace Tests
             export.DeleteFile(id);
             Assert.False(File.Exists(path));
             Assert.Null(export.GetExportedFilePath(id));
+
+            // A span past the end of the records keeps every frame up to the end (02:02:30).
+            var tail = await export.ExportArchive(channel, Today.AddHours(2).AddSeconds(140), Today.AddHours(2).AddSeconds(170), CancellationToken.None);
+            Assert.Equal(ExportProgressStatus.Success, (await FinishAsync(export, tail)).Status);
+            Assert.InRange((long)MkvInfo(export.GetExportedFilePath(tail))["container"]["properties"]["duration"] / 1e9, 9.9, 10.1);
         }
     
         [Fact]
@@ -84,6 +89,17 @@ namespace Tests
             Assert.True(export.CancelExport(cancelled));
             Assert.Equal(ExportProgressStatus.Cancelled, (await FinishAsync(export, cancelled)).Status);
             Assert.Null(export.GetExportedFilePath(cancelled));
+
+            var invalid = await export.ExportArchive(channel, Today.AddHours(2).AddMinutes(1), Today.AddHours(2), CancellationToken.None);
+            Assert.Equal(ExportProgressStatus.UnknownError, (await FinishAsync(export, invalid)).Status);
+
+            // The caller's token stops the export too.
+            using (var abort = new CancellationTokenSource())
+            {
+                var aborted = await export.ExportArchive(channel, Today.AddHours(2), Today.AddHours(2).AddMinutes(2), abort.Token);
+                abort.Cancel();
+                Assert.Equal(ExportProgressStatus.Cancelled, (await FinishAsync(export, aborted)).Status);
+            }
 
             var dropped = await export.ExportArchive(channel, Today.AddHours(2), Today.AddHours(2).AddMinutes(2), CancellationToken.None);
             await Wait.UntilAsync(() => export.GetProgress(dropped).Progress > 3);
@@ -123,6 +139,17 @@ namespace Tests
                 Assert.Equal(new[] { "video", "subtitles" }, types);
                 // 10 s before the gap, one second for it, 10 s after.
                 Assert.InRange((long)info2["container"]["properties"]["duration"] / 1e9, 19, 23);
+
+                var srt = Path.Combine(folder, "clip.srt.out");
+                var timestamps = Path.Combine(folder, "clip.timestamps.out");
+                Process.Start("mkvextract", $"\"{result.File.FullName}\" tracks 1:\"{srt}\" timestamps_v2 0:\"{timestamps}\"").WaitForExit();
+                // Every frame of 02:00:50-02:01:00 and 02:01:30-02:01:40 is in the file (the list
+                // has a header line and ends with the end of the last frame).
+                Assert.Equal(501, File.ReadAllLines(timestamps).Length - 2);
+                // The first caption shows the first second.
+                Assert.Equal(start.ToString("F"), File.ReadAllLines(srt)[3].TrimStart('\uFEFF'));
+                File.Delete(srt);
+                File.Delete(timestamps);
             }
 
             Assert.Equal(new[] { "clip.mkv" }, Directory.GetFiles(folder).Select(Path.GetFileName));
@@ -179,6 +206,9 @@ namespace Tests
             Assert.Equal(0, await RecordedSecondsPlayedIn(3));
             player.SetPlayPause(true);
             Assert.True(await RecordedSecondsPlayedIn(4) > 0);
+
+            // A seek that can't be applied is reported.
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => player.SetParameters(new ArchivePlayerParameters { Position = Today.AddHours(2) }, new CancellationToken(true)));
 
             var firstId = player.PlayerId;
             await player.SetParameters(new ArchivePlayerParameters { Position = Today.AddHours(2).AddSeconds(100) }, CancellationToken.None);

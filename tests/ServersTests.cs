@@ -54,9 +54,11 @@ namespace Tests
 
             Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/settings-server/127.0.0.1:{standIn.Port}")).StatusCode);
             Assert.Equal("[]", await admin.GetStringAsync("/api/settings-server"));
+            Assert.Empty(app.Get<IServersProvider>().GetConnectedServers());
             Assert.Empty(app.Get<IConfigProvider>().GetConfig().Servers);
             Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/settings-server/127.0.0.1:{standIn.Port}")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await admin.DeleteAsync("/api/settings-server/nonsense")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await admin.DeleteAsync("/api/settings-server/127.0.0.1:port")).StatusCode);
         }
 
         [Fact]

@@ -56,6 +56,8 @@ namespace Tests
                 Assert.Equal(HttpStatusCode.OK, (await admin.PutAsync($"/api/users/{annId}", AppHost.Json("{\"userName\":\"anna\",\"password\":\"pw2\"}"))).StatusCode);
                 Assert.Equal(HttpStatusCode.Forbidden, (await app.As("anna", "pw2").GetAsync("/api/users")).StatusCode);
                 Assert.Equal(HttpStatusCode.Unauthorized, (await app.As("anna", "pw").GetAsync("/api/users")).StatusCode);
+                // Another user's name is refused.
+                Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsync($"/api/users/{annId}", AppHost.Json("{\"userName\":\"admin\"}"))).StatusCode);
 
                 var permissions = "{\"AvailableCamsHashes\":[\"abc\"],\"CanPlayArchive\":false,\"CanExport\":true}";
                 Assert.Equal(HttpStatusCode.OK, (await admin.PutAsync($"/api/users/{annId}/permissions", AppHost.Json(permissions))).StatusCode);
@@ -117,6 +119,11 @@ namespace Tests
             Assert.DoesNotContain("secret", File.ReadAllText(app.ConfigPath));
             Assert.Equal(new[] { "admin", "ann" }, reloaded.Users.Select(u => u.UserName).OrderBy(n => n));
             Assert.NotNull(new UserService(new JsonFileConfigProvider(hasher), hasher).Authenticate("ann", "pw"));
+
+            // An unreadable file is kept beside the new one.
+            File.WriteAllText(app.ConfigPath, "{\"Servers\": [[");
+            new JsonFileConfigProvider(hasher).GetConfig();
+            Assert.Equal("{\"Servers\": [[", File.ReadAllText(app.ConfigPath + ".bak"));
         }
     }
 }

@@ -117,8 +117,11 @@ namespace App.Controllers {
                 return BadRequest();
             if (!SecurityChecker.IsAdmin(User))
                 return Forbid();
-            var serverHost = id.Split(':')[0];
-            var serverPort = Convert.ToUInt32(id.Split(':')[1]);
+            // The port follows the last colon, so a host with colons in it stays whole.
+            var separator = id.LastIndexOf(':');
+            var serverHost = id.Substring(0, separator);
+            if (!uint.TryParse(id.Substring(separator + 1), out var serverPort))
+                return BadRequest();
             var servers = ConfigProvider.GetConfig().Servers;
 
             var serverToRemove = servers.FirstOrDefault(

@@ -12,8 +12,8 @@ namespace Export
         public static DateTime RoundToSeconds(this DateTime dateTime)
         {
             // Integer division drops the sub-second ticks, so this truncates rather than rounds:
-            // 12:00:05.999 becomes 12:00:05. The result's Kind is always Unspecified.
-            return new DateTime(dateTime.Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond);
+            // 12:00:05.999 becomes 12:00:05. The result keeps the Kind.
+            return new DateTime(dateTime.Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, dateTime.Kind);
         }
     }
 }

@@ -136,7 +136,7 @@ namespace Export
         /// <returns>true - файл удален, false - ошибка</returns>
         public static bool DeleteFileSilent(string filename)
         {
-            // Only IOException is swallowed; permission errors still propagate to the caller.
+            // IO and permission errors give false.
             try
             {
                 if (File.Exists(filename))
@@ -147,6 +147,10 @@ namespace Export
                 return true;
             }
             catch (IOException)
+            {
+                return false;
+            }
+            catch (UnauthorizedAccessException)
             {
                 return false;
             }

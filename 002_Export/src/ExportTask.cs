@@ -94,13 +94,16 @@ namespace Export
                 {
                     await ExecuteAsync(progress, Cancellation.Token);
                 }
-                Cancellation = null;
             }
             catch (Exception ex)
             {
                 // Any exception, including cancellation, becomes a failed result carrying only the
                 // message; Start itself does not rethrow.
                 Result = new FailedExportTaskResult(ex.Message);
+            }
+            finally
+            {
+                Cancellation = null;
             }
             return Result;
         }

@@ -140,7 +140,7 @@ namespace Export
             }
             catch(Exception e)
             {
-                Debugger.Break();
+                if(Debugger.IsAttached) Debugger.Break();
                 Result = new FailedExportTaskResult(e.Message);
             }
             finally
@@ -179,11 +179,10 @@ namespace Export
                     var lastVideoFrameTimestamp = DateTime.MinValue;
                     VideoSource.EndOfRecording += VideoSource_NoMoreFrames;
 
+                    // At the end of the records the source completes its stream once the messages it
+                    // holds are read, so those are still queued.
                     while(!cancellationToken.IsCancellationRequested && await videoStream.WaitToReadAsync())
                     {
-                        if(noMoreFrames)
-                            break;
-
                         try
                         {
                             tokenServerDisconnected.ThrowIfCancellationRequested();
@@ -268,8 +267,10 @@ namespace Export
                         {
                             resultToken.ThrowIfCancellationRequested();
                             // The loop stops only when the queue is empty and receiving has ended.
-                            // Frames still queued after the end signal are still written.
-                            if(!_rawVideoFrameQueue.TryDequeue(out var videoFrame) && _receivingFramesEndedTokenSource.IsCancellationRequested)
+                            // Frames still queued after the end signal are still written. The end
+                            // is read before the queue, so a frame queued just before it is not lost.
+                            var receivingEnded = _receivingFramesEndedTokenSource.IsCancellationRequested;
+                            if(!_rawVideoFrameQueue.TryDequeue(out var videoFrame) && receivingEnded)
                             {
                                 // No more frames from server
                                 break;
@@ -309,7 +310,7 @@ namespace Export
                                 timecodes = 0;
                             }
 
-                            if(lastFrameTimestamp > timestamp)
+                            if(lastFrameTimestamp > timestamp && Debugger.IsAttached)
                                 Debugger.Break();
 
                             var delta = timestamp - lastFrameTimestamp;
@@ -335,6 +336,8 @@ namespace Export
                             timecodesWriter.WriteLine(timecodes);
                         }
                     }
+                    // The raw file is read by the merge tool next, so nothing may stay in the buffer.
+                    _video.Flush();
                 }
                 catch(OperationCanceledException)
                 {
@@ -354,7 +357,7 @@ namespace Export
         }
 
         /// <summary>
-        /// Builds the .srt from the wall-clock frame times. Gaps of at least 1.5 s are collapsed by
+        /// Builds the .srt from the wall-clock frame times. Gaps over 1.5 s are collapsed by
         /// one second, so cues follow the shortened timeline written by ProcessingLoop. Each cue
         /// shows the channel name and the real time.
         /// </summary>
@@ -386,7 +389,7 @@ namespace Export
 
                     if(actualFrameTime < previousAppropriateFrame && Debugger.IsAttached) Debugger.Break();
 
-                    if(actualFrameTime - previousAppropriateFrame >= TimeSpan.FromSeconds(1.5))
+                    if(actualFrameTime - previousAppropriateFrame > TimeSpan.FromSeconds(1.5))
                     {
                         writer.WriteLine(counter);
                         writer.WriteLine("{0} --> {1}", ToSrtTimeFormat(intervalBeginning - firstFrame), actualBeginning != intervalBeginning ? ToSrtTimeFormat(actualBeginning - firstFrame) : ToSrtTimeFormat(previousAppropriateFrame - firstFrame));
@@ -433,7 +436,7 @@ namespace Export
                             writer.WriteLine(counter);
                             writer.WriteLine("{0} --> {1}", ToSrtTimeFormat(intervalBeginning - firstFrame), ToSrtTimeFormat(actualBeginning.AddMilliseconds(delta1) - firstFrame));
                             writer.WriteLine(title);
-                            writer.WriteLine(frame.ToString("F"));
+                            writer.WriteLine(previousFrame.ToString("F"));
                             writer.WriteLine();
 
                             actualBeginning = intervalBeginning = actualFrameTime.AddMilliseconds(-delta2);
@@ -522,7 +525,7 @@ namespace Export
                 // When cancelled before a result is set, the process is killed and the task is
                 // cancelled. Awaiting then throws OperationCanceledException, which deletes the
                 // output and disposes this task.
-                cancelBtnToken.Register(() =>
+                var registration = cancelBtnToken.Register(() =>
                 {
                     if(Result != null) return;
                     try
@@ -561,6 +564,11 @@ namespace Export
                 process.BeginErrorReadLine();
 
                 var result = await tcs.Task.ConfigureAwait(true);
+                // Waits until the redirected output has been read to its end, so the result holds
+                // every line.
+                process.WaitForExit();
+                registration.Dispose();
+                process.Dispose();
 
                 return result;
             }

@@ -90,7 +90,7 @@ namespace Export
             }
             catch(Exception e)
             {
-                Debugger.Break();
+                if(Debugger.IsAttached) Debugger.Break();
                 Result = new FailedExportTaskResult(e.Message);
                 ExportHelper.DeleteFileSilent(_fileName);
             }
@@ -122,9 +122,9 @@ namespace Export
                             if(((message is IExportVideoMessage) || (message is IExportAudioMessage)) && (message.Timestamp < StartTime))
                                 continue;
 
-                            // End of recording stops the loop at the next message, even one inside
-                            // the span.
-                            if((((message is IExportVideoMessage) || (message is IExportAudioMessage)) && message.Timestamp > EndTime) || _noMoreRecords)
+                            // At the end of the records the source completes its stream once the
+                            // messages it holds are read, so those are still written.
+                            if(((message is IExportVideoMessage) || (message is IExportAudioMessage)) && message.Timestamp > EndTime)
                                 break;
                             //write video
                             if(message is IExportVideoMessage frame)

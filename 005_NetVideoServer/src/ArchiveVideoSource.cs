@@ -82,7 +82,7 @@ namespace NetVideoServer
                 PlaybackSettings.Position = initialPosition.HasValue ? initialPosition.Value.LocalDateTime : DateTime.Today.AddHours(2);
 
                 // One 10 second timeout covers both connecting and applying the settings. If
-                // either fails, the receiver is not started.
+                // either fails, the receiver is not started and the caller gets the exception.
                 using (var tokenSource = new CancellationTokenSource(ArchiveActionTimeout))
                 {
                     if (!Subscription.IsConnected)
@@ -102,9 +102,11 @@ namespace NetVideoServer
             }
             catch (OperationCanceledException)
             {
+                throw;
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -136,7 +138,8 @@ namespace NetVideoServer
                 }
 
                 // Cancelled either by the caller or after 10 seconds, whichever comes first.
-                using (var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(new CancellationTokenSource(ArchiveActionTimeout).Token, cancellationToken))
+                using (var timeoutSource = new CancellationTokenSource(ArchiveActionTimeout))
+                using (var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutSource.Token, cancellationToken))
                 {
                     await Subscription.ApplyPlaybackSettingsAsync(PlaybackSettings, tokenSource.Token).ConfigureAwait(false);
                 }
@@ -148,6 +151,10 @@ namespace NetVideoServer
             }
             catch (Exception)
             {
+                // The old receiver is disposed already; a new one keeps the stream readable for
+                // another try, and the caller learns that the settings were not applied.
+                InitReceiver();
+                throw;
             }
         }
 
@@ -239,6 +246,10 @@ namespace NetVideoServer
 
         private void OnNeedContinue(object sender, EventArgs e)
         {
+            // After the end of the records an empty queue means every message has been handed to
+            // the stream, so the stream is completed and its readers finish.
+            if (RecordsEnded && MessagesQueue.IsEmpty)
+                ((MessageReceiver)sender).Dispose();
             Continue();
         }
 

@@ -189,6 +189,7 @@ namespace NetVideoServer
             }
 
             State = ServerState.Disconnected;
+            NetVideoServer.Disconnected -= NetVideoServerOnDisconnected;
             try
             {
                 // Handler exceptions are swallowed so that channel cleanup still runs.

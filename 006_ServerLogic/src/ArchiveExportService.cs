@@ -8,6 +8,7 @@ using Common;
 using Common.Annotations;
 using Export;
 using ServerLogic.Export;
+using Core.Logging;
 using Core.Services;
 
 namespace ServerLogic
@@ -64,13 +65,13 @@ namespace ServerLogic
                 throw new Exception("SOME PROBLEM");
 
             // Any exception from starting the source, creating the folder or building the task
-            // info is swallowed and reported as a null id.
+            // info is logged and reported as a null id.
             try
             {
                 var exportFolderPath = GetExportFolderPath();
 
                 var subscriptionAdapter = new ArchiveSourceExportAdapter(subscription);
-                subscription.StartSource(start);
+                await subscription.StartSource(start).ConfigureAwait(false);
                 subscriptionAdapter.Start(cancellationToken);
 
                 var exportTaskInfo = new ExportTaskInfo
@@ -82,14 +83,21 @@ namespace ServerLogic
                     FileName = GetDefaultFileName(start, end, channel.Name)
                 };
                 // Not awaited: the export runs in the background and the caller polls with the
-                // returned id. Exceptions thrown inside StartExport, including a validation
-                // failure, are not observed here. It uses the progress token, not the caller's
-                // token, so only CancelExport or progress disposal stops it.
-                StartExport(subscription, exportTaskInfo, progress, progress.TokenSource.Token);
+                // returned id. An exception thrown inside StartExport, such as a validation
+                // failure, marks the progress as a failed export. It uses the progress token, not
+                // the caller's token, so only CancelExport or progress disposal stops it.
+                StartExport(subscription, exportTaskInfo, progress, progress.TokenSource.Token).ContinueWith(task =>
+                {
+                    progress.Status = ExportProgressStatus.UnknownError;
+                    progress.Ready = true;
+                }, TaskContinuationOptions.OnlyOnFaulted);
                 return progress.ID;
             }
             catch (Exception e)
             {
+                Logger.Log(e, "Error while starting archive export", Microsoft.Extensions.Logging.LogLevel.Error);
+                subscription.Dispose();
+                _exportProgressCollection.DeleteProgress(progress.ID);
                 return null;
             }
         }

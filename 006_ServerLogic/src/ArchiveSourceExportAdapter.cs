@@ -69,9 +69,9 @@ namespace ServerLogic
             ServerName = archiveVideoSource.Channel.ServerOwner.Name;
             ChannelName = archiveVideoSource.Channel.Name;
 
-            // End of recording or a disconnect completes the output so readers finish instead of
-            // waiting forever.
-            _archiveVideoSource.EndOfRecording += HandleArchiveEvent;
+            // A disconnect completes the output so readers finish instead of waiting forever. At the
+            // end of the records the source completes its stream once the messages it still holds
+            // are read, and the pump then completes the output.
             _archiveVideoSource.Disconnected += HandleArchiveEvent;
         }
 
@@ -85,23 +85,30 @@ namespace ServerLogic
             // The pump stops when either the adapter lifetime or the caller's token is cancelled.
             var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeToken.Token, cancellationToken);
 
-            // Fire-and-forget: Start returns at once, and a cancellation or conversion exception
-            // inside the pump is not observed.
+            // Fire-and-forget: Start returns at once; a cancellation or conversion exception inside
+            // the pump completes the output with that exception.
             Task.Run(async () => await ProcessMessages(linkedTokenSource.Token));
         }
 
         private async Task ProcessMessages(CancellationToken cancellationToken)
         {
-            while (await _archiveVideoSource.VideoStream.WaitToReadAsync(cancellationToken))
+            try
             {
-                // TryRead can lose a race with another reader after WaitToReadAsync, so an empty
-                // read just loops.
-                if (_archiveVideoSource.VideoStream.TryRead(out var channelMessage))
+                while (await _archiveVideoSource.VideoStream.WaitToReadAsync(cancellationToken))
                 {
-                    var exportMessage = ConvertMessage(channelMessage);
+                    // TryRead can lose a race with another reader after WaitToReadAsync, so an empty
+                    // read just loops.
+                    if (_archiveVideoSource.VideoStream.TryRead(out var channelMessage))
+                    {
+                        var exportMessage = ConvertMessage(channelMessage);
 
-                    await _messagesWriter.WriteAsync(exportMessage,cancellationToken).ConfigureAwait(false);
+                        await _messagesWriter.WriteAsync(exportMessage,cancellationToken).ConfigureAwait(false);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                _messagesWriter.TryComplete(ex);
             }
 
             // Completing twice is harmless because TryComplete returns false when the writer is
@@ -180,10 +187,10 @@ namespace ServerLogic
         {
             // Handlers are removed before disposing the source so its final events do not reach
             // this adapter.
-            _archiveVideoSource.EndOfRecording -= HandleArchiveEvent;
             _archiveVideoSource.Disconnected -= HandleArchiveEvent;
 
             _messagesWriter.TryComplete();
+            _lifetimeToken.Cancel();
             _archiveVideoSource.Dispose();
         }
     }

@@ -139,9 +139,13 @@ namespace ServerLogic
         private void Server_ChannelsChanged(object sender, EventArgs e)
         {
             var server = (IServer)sender;
-            // Adds the server's whole channel set again without removing the previous entries, so
-            // the same channel can appear more than once.
-            AddChannels(server.Channels);
+            // The server's whole channel set replaces its previous entries.
+            lock (_channelsLocker)
+            {
+                foreach (var channel in _channels.Where(channel => channel.ServerOwner == server).ToList())
+                    _channels.Remove(channel);
+                AddChannels(server.Channels);
+            }
         }
 
         private void OnServersConnected(IEnumerable<IServer> connectedServers)

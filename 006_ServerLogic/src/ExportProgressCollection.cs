@@ -122,11 +122,10 @@ namespace ServerLogic
 
         public IExportProgressModel GetProgress(string id)
         {
-            // The key can disappear between the check and the indexer, which then throws
-            // KeyNotFoundException.
-            if (_exportProgressModels.ContainsKey(id))
+            // One lookup, so a key removed meanwhile gives null.
+            if (_exportProgressModels.TryGetValue(id, out var model))
             {
-                return _exportProgressModels[id];
+                return model;
             }
 
             return null;

@@ -134,6 +134,9 @@ namespace ServerLogic
 		{
 			if (connectionKeeper == null) throw new ArgumentNullException(nameof(connectionKeeper));
 			_connections.Remove(connectionKeeper);
+			// The lost handler is removed below, so the server leaves the connected list here.
+			lock (_connectedServersLocker)
+				_connectedServers.Remove(connectionKeeper.Server);
 			ServerDisconnected?.Invoke(this, connectionKeeper.Server);
 			connectionKeeper.Server.ConnectionRestored -= ServerOnConnectionRestored;
 			connectionKeeper.Server.ConnectionLost -= ServerOnConnectionLost;

@@ -106,11 +106,9 @@ namespace ServerLogic
 
 				_users.Add(newUser);
 				users = _users.ToArray();
+				// Saved under the lock, so concurrent saves land in the order of the changes.
+				SaveInternal(users);
 			}
-
-			// Saving happens outside the lock using a snapshot, so concurrent saves may land in
-			// either order.
-			SaveInternal(users);
 
 			return newUser;
 		}
@@ -126,9 +124,8 @@ namespace ServerLogic
 
 				_users.Remove(user);
 				users = _users.ToArray();
+				SaveInternal(users);
 			}
-
-			SaveInternal(users);
 
 			return true;
 		}
@@ -140,19 +137,28 @@ namespace ServerLogic
 
 		public bool UpdateCredentials(int id, UserCredentials credentials, out IUserInfo updatedUser)
 		{
-			return UpdateInternal(id, user =>
+			lock (_syncRoot)
 			{
-				// Blank or whitespace fields leave that value unchanged. Renaming does not check
-				// for duplicate names.
-				if (!string.IsNullOrWhiteSpace(credentials.Name))
-					user.UserName = credentials.Name;
-				if (!string.IsNullOrWhiteSpace(credentials.Password))
+				// A name another user has is refused, as CreateUser refuses it.
+				if (_users.Any(u => u.UserName == credentials.Name && u.UserID != id))
 				{
-					Hasher.Create(credentials.Password, out var passwordHash, out var salt);
-					user.PasswordHash = passwordHash;
-					user.PasswordSalt = salt;
+					updatedUser = null;
+					return false;
 				}
-			}, out updatedUser);
+
+				return UpdateInternal(id, user =>
+				{
+					// Blank or whitespace fields leave that value unchanged.
+					if (!string.IsNullOrWhiteSpace(credentials.Name))
+						user.UserName = credentials.Name;
+					if (!string.IsNullOrWhiteSpace(credentials.Password))
+					{
+						Hasher.Create(credentials.Password, out var passwordHash, out var salt);
+						user.PasswordHash = passwordHash;
+						user.PasswordSalt = salt;
+					}
+				}, out updatedUser);
+			}
 		}
 
 		public bool UpdateAccess(int id, bool isBlocked, out IUserInfo updatedUser)
@@ -177,9 +183,8 @@ namespace ServerLogic
 				update.Invoke(_users[index]);
 				updatedUser = _users[index];
 				users = _users.ToArray();
+				SaveInternal(users);
 			}
-
-			SaveInternal(users);
 
 			return true;
 		}

@@ -235,7 +235,7 @@ namespace ServerLogic
             channel.ChannelDisconnected += OnChannelDisconnected;
 
             var archiveVideoSource = await channel.GetArchiveVideoSource(cancellationToken).ConfigureAwait(false);
-            archiveVideoSource.StartSource(parameters.Position);
+            await archiveVideoSource.StartSource(parameters.Position).ConfigureAwait(false);
 
             var speed = parameters.Speed ?? 1d;
             var player = await VideoPlayersFactory.CreateArchivePlayerAsync(archiveVideoSource, speed, cancellationToken);

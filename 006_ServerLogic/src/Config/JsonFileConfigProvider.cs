@@ -69,7 +69,8 @@ namespace ServerLogic.Config
             lock (_syncRoot)
             {
                 update(_bufferedConfig);
-                SaveConfig(_bufferedConfig);
+                if (!SaveConfig(_bufferedConfig))
+                    throw new IOException("Config was not saved to " + ConfigFilePath);
             }
         }
 
@@ -81,7 +82,7 @@ namespace ServerLogic.Config
             return config;
         }
 
-        private void SaveConfig(WebServerConfig config)
+        private bool SaveConfig(WebServerConfig config)
         {
             try
             {
@@ -89,10 +90,12 @@ namespace ServerLogic.Config
                 
                 var json = JsonConvert.SerializeObject(config, Formatting.Indented);
                 File.WriteAllText(ConfigFilePath, json);
+                return true;
             }
             catch (Exception ex)
             {
                 Logger.Log(ex, "Error while save config to file", Microsoft.Extensions.Logging.LogLevel.Error);
+                return false;
             }
         }
 
@@ -106,6 +109,9 @@ namespace ServerLogic.Config
             catch (Exception ex)
             {
                 Logger.Log(ex, "Error while load config from file", Microsoft.Extensions.Logging.LogLevel.Error);
+                // The generated config is saved over the unreadable file, so the user's file is
+                // kept beside it.
+                File.Copy(ConfigFilePath, ConfigFilePath + ".bak", true);
                 return null;
             }
         }

@@ -102,10 +102,13 @@ namespace ServerLogic.Export
         {
             _lifeTimeTickTimer.Dispose();
             
-            foreach (var file in _files.Values)
-                ExportHelper.DeleteFileSilent(file.FilePath);
-            
-            _files.Clear();
+            lock (_filesLocker)
+            {
+                foreach (var file in _files.Values)
+                    ExportHelper.DeleteFileSilent(file.FilePath);
+
+                _files.Clear();
+            }
         }
     }
 }

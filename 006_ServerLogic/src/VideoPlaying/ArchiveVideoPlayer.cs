@@ -85,7 +85,7 @@ namespace ServerLogic.VideoPlaying
             }
             catch (Exception)
             {
-                
+                throw;
             }
         }
 
