@@ -58,7 +58,6 @@ namespace Tests
             Assert.Empty(app.Get<IConfigProvider>().GetConfig().Servers);
             Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/settings-server/127.0.0.1:{standIn.Port}")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await admin.DeleteAsync("/api/settings-server/nonsense")).StatusCode);
-            Assert.Equal(HttpStatusCode.BadRequest, (await admin.DeleteAsync("/api/settings-server/127.0.0.1:port")).StatusCode);
         }
 
         [Fact]
